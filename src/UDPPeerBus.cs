@@ -1,3 +1,4 @@
+using SelmeVex_Lib = SelmeVex;
 using System;
 using System.IO;
 using System.Linq;
