@@ -38,7 +38,7 @@ namespace SelmeVex
         /// <summary>
         /// Scans upward from start for a port with no active UDP listener. "SEND" only accepts even
         /// ports and "RECEIVE" only odd ones, so the two roles never pick the same port. Any other
-        /// Tipo returns start without checking listeners. Returns 0 if nothing up to 65534
+        /// Tipo takes the first free port, with no parity rule. Returns 0 if nothing up to 65534
         /// qualifies. Example: start 5000 with listeners on 5000 and 5001 gives 5002 for SEND and
         /// 5003 for RECEIVE.
         /// </summary>
@@ -76,7 +76,11 @@ namespace SelmeVex
                         }
                         break;
                     default:
-                        return x;
+                        if (!usedPorts.Contains(x))
+                        {
+                            return x;
+                        }
+                        break;
                 }
             }
             return 0;

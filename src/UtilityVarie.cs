@@ -68,8 +68,8 @@ namespace SelmeVex
         internal static string ReplaceIniSpecialChars(string sString)
         {
             string result = sString;
-            result = result.Replace("]", "&#91");
-            result = result.Replace("[", "&#93");
+            result = result.Replace("]", "&#93");
+            result = result.Replace("[", "&#91");
             result = result.Replace("=", "&#61");
             if ((result.Substring(0, 1) == "\"") && (result.Substring(result.Length - 1, 1) == "\""))
             {
