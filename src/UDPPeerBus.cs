@@ -509,7 +509,7 @@ namespace SelmeVex
 			int progr = 0;
 			int progr_chunk = 0;
 			int numfiles = 0;
-			int size = 0;
+			long size = 0;
 			Byte[] message_init = null;
 			Byte[] message = null;
 			Byte[] chunck = null;
@@ -545,10 +545,15 @@ namespace SelmeVex
 							this._speedTest = true;
 							break;
 						case "STSPEEDTES":
-							if (this.Speedtest())
+							// Il test gira fuori dalla callback, che deve restare in ricezione per OKSPEEDTES
+							this._speedTest = false;
+							new Thread(() =>
 							{
-								GlobalVariables.Fmain._connector.SendListFiles();
-							}
+								if (this.Speedtest())
+								{
+									GlobalVariables.Fmain._connector.SendListFiles();
+								}
+							}).Start();
 							break;
 
 						case "SPEEDTEST1":
@@ -626,6 +631,7 @@ namespace SelmeVex
 								try
 								{
 									SelmeVex_Lib.UtilityVarie.log("Inzio lettura buffer del file [" + (progr + 1) + "]", "log");
+									if (GlobalVariables.Fmain._FInfo._File_reader != null) { GlobalVariables.Fmain._FInfo._File_reader.Close(); }
 									GlobalVariables.Fmain._FInfo._File_reader = new System.IO.BinaryReader(File.Open(GlobalVariables._FileList[progr]._NameFileOrig, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite));
 
 									GlobalVariables.Fmain._FInfo._size = GlobalVariables.Fmain._FInfo._Info.Length;
@@ -689,6 +695,7 @@ namespace SelmeVex
 								numfiles = System.Convert.ToInt32(msg.Substring(10, 6).Trim());
 								long totalsize = System.Convert.ToInt64(msg.Substring(16, 10).Trim());
 								GlobalVariables._size_transfer_total = totalsize;
+								GlobalVariables._byte_send_prog = 0;
 
 								this._Inizio_Invio_lista = DateTime.Now;
 								GlobalVariables.Fmain.writestat("numfiles", numfiles.ToString());
@@ -842,7 +849,7 @@ namespace SelmeVex
 													{
 														try
 														{
-															size = (progr_chunk_loop - 1) * GlobalVariables._chunk_lenght;
+															size = (long)(progr_chunk_loop - 1) * GlobalVariables._chunk_lenght;
 															GlobalVariables.Fmain._FInfo._File_writer.BaseStream.Seek(size, System.IO.SeekOrigin.Begin);
 															chunck = null;
 															//Controllo se devo fare il controllo del pacchetto
@@ -953,7 +960,7 @@ namespace SelmeVex
 																			{
 																				if (progr_chunk_loop == GlobalVariables.Fmain._FInfo._NumChunk)
 																				{
-																					int ultimo_chunk_size = (int)(GlobalVariables.Fmain._FInfo._size - ((progr_chunk_loop - 1) * GlobalVariables._chunk_lenght));
+																					int ultimo_chunk_size = (int)(GlobalVariables.Fmain._FInfo._size - ((long)(progr_chunk_loop - 1) * GlobalVariables._chunk_lenght));
 																					GlobalVariables.Fmain._FInfo._File_writer.Write(message.Skip(10).Take(ultimo_chunk_size).ToArray());
 																				}
 																				else
@@ -998,7 +1005,7 @@ namespace SelmeVex
 																						double file_vel = sz_k / sec_d1;
 
 																						int sec_s = Convert.ToInt32(diffsave.TotalMilliseconds / 1000);
-																						int sec_s2 = Convert.ToInt32(sec_s % 1000);
+																						int sec_s2 = Convert.ToInt32(diffsave.TotalMilliseconds % 1000);
 																						int sec_s_min = sec_s / 60;
 																						int sec_s_sec = sec_s % 60;
 
@@ -1097,6 +1104,8 @@ namespace SelmeVex
 																}
 																else
 																{
+																	GlobalVariables.Fmain._FInfo._File_writer.Close();
+																	if (GlobalVariables.Fmain._FInfo._File_reader != null) { GlobalVariables.Fmain._FInfo._File_reader.Close(); }
 																	SelmeVex_Lib.UtilityVarie.deleteFile(nomefile_patial);
 
 																	this.StopReceive();
@@ -1111,6 +1120,13 @@ namespace SelmeVex
 													}
 
 													#endregion
+													if (msg == "STSPEEDTES")
+													{
+														// La lista riparte da capo quando il mittente la rimanda dopo il test
+														GlobalVariables.Fmain._FInfo._File_writer.Close();
+														if (GlobalVariables.Fmain._FInfo._File_reader != null) { GlobalVariables.Fmain._FInfo._File_reader.Close(); }
+														break;
+													}
 												}
 												else
 												{
@@ -1138,13 +1154,18 @@ namespace SelmeVex
 							
 								}
 
+								if (msg == "STSPEEDTES")
+								{
+									break;
+								}
 								int attempt_close = 0;
 								do
 								{
 									this.SendSync("ENDTRANSMI");
 									
 									message_init = this.ReceiveSync();
-									msg = Encoding.UTF8.GetString(message_init);
+									// Nessuna risposta entro il timeout: si riprova come per una risposta diversa
+									msg = Encoding.UTF8.GetString(message_init ?? new Byte[10]);
 									msg = msg.Substring(0, 10).Trim();
 									if ((msg != "OKIMCLOSIN"))
 									{
@@ -1173,7 +1194,7 @@ namespace SelmeVex
 							}
 							msg = SelmeVex_Lib.UtilityVarie.format_send(progr_chunk.ToString(), "NUMCHUNK");
 							message = Encoding.UTF8.GetBytes(msg);
-							size = (progr_chunk - 1) * GlobalVariables._chunk_lenght;
+							size = (long)(progr_chunk - 1) * GlobalVariables._chunk_lenght;
 							GlobalVariables.Fmain._FInfo._File_reader.BaseStream.Seek(size, System.IO.SeekOrigin.Begin);
 							if (hash_server != null)
 							{
@@ -1207,7 +1228,7 @@ namespace SelmeVex
 								}
 								else
 								{
-									Int64 streamsize = GlobalVariables.Fmain._FInfo._File_reader.BaseStream.Length - (GlobalVariables._chunk_lenght * (GlobalVariables.Fmain._FInfo._NumChunk - 1));
+									Int64 streamsize = GlobalVariables.Fmain._FInfo._File_reader.BaseStream.Length - (GlobalVariables._chunk_lenght * (long)(GlobalVariables.Fmain._FInfo._NumChunk - 1));
 									chunck = GlobalVariables.Fmain._FInfo._File_reader.ReadBytes(System.Convert.ToInt32(streamsize));
 								}
 								message = message.Concat(chunck).ToArray();
@@ -1218,7 +1239,7 @@ namespace SelmeVex
 							GlobalVariables.Fmain.UpdateProgressBar(progr_chunk, GlobalVariables.Fmain._FInfo._NumChunk, GlobalVariables._FileList.Count);
 							GlobalVariables.Fmain.UpdateLabelVelocity(this._Inizio_Invio_file, progr_chunk);
 
-							this._byte_send_file = (progr_chunk - 1) * GlobalVariables._chunk_lenght;
+							this._byte_send_file = (long)(progr_chunk - 1) * GlobalVariables._chunk_lenght;
 							GlobalVariables.Fmain.UpdateTotalProgressBar(this._Inizio_Invio_lista, GlobalVariables._byte_send_prog + this._byte_send_file, GlobalVariables._size_transfer_total);
 							break;
 

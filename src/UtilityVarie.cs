@@ -124,7 +124,7 @@ namespace SelmeVex
                             // gives 0 chunks.
                             int _numchunk = Convert.ToInt32(singoloFile._Info.Length / GlobalVariables._chunk_lenght);
                             if ((singoloFile._Info.Length % GlobalVariables._chunk_lenght) > 0) _numchunk++;
-                            GlobalVariables.Fmain._FInfo._NumChunk = _numchunk;
+                            singoloFile._NumChunk = _numchunk;
                             _Flist.Add(singoloFile);
                             _progrfile++;
                         }
