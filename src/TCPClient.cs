@@ -342,13 +342,13 @@ namespace SelmeVex
                                 Monitor.Pulse(m_lock);
                             }
 		                }, null);
- 						// connected is true only if the asynchronous connect completes within 2
- 						// seconds.
- 						connected = result.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(2.0));
+ 						// connected is true only if the connect has completed with a link. One
+ 						// still pending after 2 seconds is waited for below; the callback ends it.
+ 						connected = result.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(2.0)) && _TCPChannel.Connected;
  						count += 1;
 		                if (!connected)
 		                {
-		                    _TCPChannel.EndConnect(result);
+		                    connected = result.AsyncWaitHandle.WaitOne() && _TCPChannel.Connected;
 		                    GlobalVariables.Fmain.Cotroll_abort_transfer();
 		                    Thread.Sleep(1000);
 		                }
@@ -499,8 +499,7 @@ namespace SelmeVex
          * */
         public void LogoutServer() 
         {
-            // LOGOUT is sent only after a successful login, and the socket is closed only if a
-            // connect succeeded.
+            // LOGOUT is sent only after a successful login; the socket is closed in any case.
             if (logined) {
                 String msg = "";
                 msg = CommandAdmintted.LOGOUT
@@ -510,8 +509,7 @@ namespace SelmeVex
                 sendSync(msg);
                 UtilityVarie.log("SB [" + msg +"] -> "+_TCPChannel.Client.RemoteEndPoint+"("+ _TCPChannel.Client.LocalEndPoint +")","log");
             }
-            if (connected) 
-                _TCPChannel.Close();
+            _TCPChannel.Close();
         }
     }
 
