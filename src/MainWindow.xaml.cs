@@ -30,8 +30,8 @@ namespace SelmeVex
 
 
         /// <summary>
-        /// Interrompi sets it to true only when a connector exists. Cotroll_abort_transfer
-        /// reassigns it on each call, so any action other than "AB" sets it back to false.
+        /// Interrompi sets it to true only when a connector exists, Cotroll_abort_transfer when the
+        /// stat file holds action "AB"; nothing sets it back to false.
         /// </summary>
         public bool _abort { get; set; }                        // utilizzato per bloccare tutto e lasciare il frm aperto per la comunicazione del messaggio utente
 
@@ -243,9 +243,9 @@ namespace SelmeVex
 
             // va chiamato da un thread appena avviato per controllare lo stato dall'esterno e se il chiamante  scrive su file di stato l'abort  //lo prendo e me ne esco
             string Raction = _FStat.IniReadValue(_ID.ToString(), "action");
-            _abort = Raction == "AB";
-            if (_abort)
+            if (Raction == "AB")
             {
+                _abort = true;
                 Interrompi ("AB", "Operazione interrotta");
             }
         }
@@ -417,7 +417,7 @@ namespace SelmeVex
             }
             else
             {
-                c_pos = numero_cunk * GlobalVariables._chunk_lenght;
+                c_pos = (double)numero_cunk * GlobalVariables._chunk_lenght;
             }
 
             double tKB = c_pos / 1024;
@@ -442,7 +442,7 @@ namespace SelmeVex
              int ore = minuti / 60;
 
 
-            l_velocita.Content = KB_Sec_Att.ToString("0.0") + " Kb/s (" + ore.ToString("00") + ":" + minuti.ToString("00") + ":" + secondi.ToString("00") + ") ";
+            l_velocita.Content = KB_Sec_Att.ToString("0.0") + " Kb/s (" + ore.ToString("00") + ":" + (minuti % 60).ToString("00") + ":" + secondi.ToString("00") + ") ";
 
             }
             catch
@@ -522,7 +522,7 @@ namespace SelmeVex
                 int ore = minuti / 60;
             
 
-                l_time_remaning.Content = KB_Sec_Att.ToString("0.0") + " Kb/s ( " + ore.ToString("00") + ":" + minuti.ToString("00") + ":" + secondi.ToString("00") + " )";
+                l_time_remaning.Content = KB_Sec_Att.ToString("0.0") + " Kb/s ( " + ore.ToString("00") + ":" + (minuti % 60).ToString("00") + ":" + secondi.ToString("00") + " )";
 
             }
 
@@ -641,6 +641,7 @@ namespace SelmeVex
                             catch (Exception ex)
                             {
                                 Interrompi("ER", ex.Message);
+                                return;
                             }
 
                         }
