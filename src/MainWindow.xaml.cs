@@ -412,7 +412,7 @@ namespace SelmeVex
             {
                 // The last chunk may be shorter than a full one, so the file size is used instead
                 // of count times length.
-                c_pos = (double)_FInfo._size;
+                c_pos = _FInfo._size;
 
             }
             else
@@ -438,7 +438,7 @@ namespace SelmeVex
 
 
                 int minuti = rimanente / 60;
-            int secondi = Convert.ToInt32(rimanente % 60);
+            int secondi = rimanente % 60;
              int ore = minuti / 60;
 
 
@@ -509,7 +509,7 @@ namespace SelmeVex
                 writestat("totaltransfsize", byte_send.ToString());
                 TimeSpan TempFase = DateTime.Now - TStart;                     // tempo trascorso dallo start del trasferimento del file
                 double SecGiaTrascorsi = TempFase.TotalSeconds;
-                double Byte_Sec_Att = (double)byte_send / SecGiaTrascorsi;            // bytes al secondo 
+                double Byte_Sec_Att = byte_send / SecGiaTrascorsi;            // bytes al secondo 
 
                 // Integer division by 1024 comes first, so 1535 bytes count as 1 KB.
                 double KB_Sec_Att = (byte_send / 1024) / SecGiaTrascorsi;                    // KB al secondo 
@@ -518,7 +518,7 @@ namespace SelmeVex
                 int rimanente = Convert.ToInt32((total_byte - byte_send) / Byte_Sec_Att);       // tempo rimanente in secondi
 
                 int minuti = rimanente / 60;
-                int secondi = Convert.ToInt32(rimanente % 60);
+                int secondi = rimanente % 60;
                 int ore = minuti / 60;
             
 

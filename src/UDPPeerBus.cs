@@ -534,7 +534,7 @@ namespace SelmeVex
 					switch (command)
 					{
 						case "ERRACCFILE":
-							string remote_err_file = msg.Substring(10, GlobalVariables._MaxPathLength).Trim(new char[1]).Trim();
+							string remote_err_file = msg.Substring(10, GlobalVariables._MaxPathLength).Trim('\0').Trim();
 							GlobalVariables.Fmain.writestat(SelmeVex_Lib.UtilityVarie.ReplaceIniSpecialChars(remote_err_file), "KO|Errore accesso file di destinazione");
 							break;
 						case "READLFILES":

@@ -57,7 +57,7 @@ namespace SelmeVex
         /// </summary>
         internal static string TrimUDPMsg(string UDPMsg)
         {
-            UDPMsg = UDPMsg.Trim((char)0);
+            UDPMsg = UDPMsg.Trim('\0');
             return UDPMsg;
         }
 
