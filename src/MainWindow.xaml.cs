@@ -559,7 +559,7 @@ namespace SelmeVex
 
 
                 GlobalVariables._program_data_path = UtilityVarie.getProgramDataPath() + "\\IxlebexRemote\\SelmeVex\\";
-                GlobalVariables._default_log_path = GlobalVariables._program_data_path + "log\\"; ;
+                GlobalVariables._default_log_path = GlobalVariables._program_data_path + "log\\";
 
 
                 

@@ -77,7 +77,7 @@ namespace SelmeVex
             String str_IP_Local = "";
             String msg = "";
             String msg_recv= "";
-            Byte[] tmp_msg_received= new Byte[1024];
+            Byte[] tmp_msg_received= null;
             Int32 count = 1;
             Boolean retry = false;
             Boolean noP2P = false;
@@ -373,7 +373,7 @@ namespace SelmeVex
             if (connected) 
             {
             	// Needs a prior successful ConnectServer; otherwise it only logs and returns null.
-            	byte[] rcv = new byte[1024];
+            	byte[] rcv = null;
                 String msg = "";
                 String tmp_public_ip = "";
                 String str_IP_Local = UtilityVarie.format_send(_IP_Local.ToString(), "IP");
@@ -501,8 +501,7 @@ namespace SelmeVex
         {
             // LOGOUT is sent only after a successful login; the socket is closed in any case.
             if (logined) {
-                String msg = "";
-                msg = CommandAdmintted.LOGOUT
+                String msg = CommandAdmintted.LOGOUT
                     + UtilityVarie.format_send(_IP_Local.ToString(), "IP")
                     + _id 
                     + _Ope;

@@ -281,8 +281,7 @@ namespace SelmeVex
 				if (this._prefix_turn != "")
 				{
 					SelmeVex_Lib.UtilityVarie.log("Prefix turn " + this._prefix_turn, "log");
-					Byte[] former_msg = new Byte[data_msg.Length];
-					System.Buffer.BlockCopy(data_msg, 0, former_msg, 0, data_msg.Length);
+					Byte[] former_msg = data_msg;
 					Byte[] prefix = Encoding.UTF8.GetBytes(this._prefix_turn);
 					data_msg = new Byte[former_msg.Length + prefix.Length];
 					System.Buffer.BlockCopy(prefix, 0, data_msg, 0, prefix.Length);
@@ -313,8 +312,6 @@ namespace SelmeVex
 
 		public Boolean DecreaseSpeed()
 		{
-			Boolean result = false;
-
 			if (GlobalVariables._chunk_lenght == ChunkSpeed.VeryFast)
 			{
 				GlobalVariables._chunk_lenght = ChunkSpeed.Fast;
@@ -341,13 +338,13 @@ namespace SelmeVex
 			}
 			
 			SelmeVex_Lib.UtilityVarie.log("decreaseSpeed: Velocità già minima!","log");
-			return result;
+			return false;
 		}
 
 		public Byte[] ReceiveSync()
 		{
 			this.messaggi_ricevuti = this.messaggi_ricevuti + 1;
-			Byte[] message = new Byte[GlobalVariables._chunk_lenght + 10];
+			Byte[] message;
 			try
 			{
 				message = this._UdpChannel.Receive(ref this._endpoint_peer);
@@ -447,17 +444,14 @@ namespace SelmeVex
 				if (this._speedTest == false)
 				{
 					//Attendo risposta fallita
-					string risposta;
 					if (this.DecreaseSpeed())
 					{
-						risposta = "LOWERSPEED";
-						this.SendSync(risposta);
+						this.SendSync("LOWERSPEED");
 						
 					}
 					else
 					{
-						risposta = "LINETOSLOW";
-						this.SendSync(risposta);
+						this.SendSync("LINETOSLOW");
 						err_speed = false;
 						GlobalVariables.Fmain.Interrompi("ER", "Velocità linea non idonea");
 					}

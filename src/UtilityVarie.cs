@@ -57,8 +57,7 @@ namespace SelmeVex
         /// </summary>
         internal static string TrimUDPMsg(string UDPMsg)
         {
-            UDPMsg = UDPMsg.Trim('\0');
-            return UDPMsg;
+            return UDPMsg.Trim('\0');
         }
 
         /// <summary>
