@@ -991,15 +991,15 @@ namespace SelmeVex
 																						TimeSpan diffdownload = tempoTransferimento - this._Inizio_Invio_file;
 																						TimeSpan diffsave = fineSalvataggio - tempoTransferimento;
 
-																						double sec_d = diffdownload.TotalMilliseconds;
-																						int sec_d1 = Convert.ToInt32(sec_d / 1000);
-																						int sec_d3 = Convert.ToInt32(sec_d % 1000);
-																						int sec_d1_min = sec_d1 / 60;
-																						int sec_d1_sec = sec_d1 % 60;
-																						double file_vel = sz_k / sec_d1;
+																						double ms_d = diffdownload.TotalMilliseconds;
+																						int sec_d = Convert.ToInt32(ms_d / 1000);
+																						int sec_d_ms = Convert.ToInt32(ms_d % 1000);
+																						int sec_d_min = sec_d / 60;
+																						int sec_d_sec = sec_d % 60;
+																						double file_vel = sz_k / sec_d;
 
 																						int sec_s = Convert.ToInt32(diffsave.TotalMilliseconds / 1000);
-																						int sec_s2 = Convert.ToInt32(diffsave.TotalMilliseconds % 1000);
+																						int sec_s_ms = Convert.ToInt32(diffsave.TotalMilliseconds % 1000);
 																						int sec_s_min = sec_s / 60;
 																						int sec_s_sec = sec_s % 60;
 
@@ -1013,9 +1013,9 @@ namespace SelmeVex
 																						SelmeVex_Lib.UtilityVarie.log("[ Statistiche ]", "stat");
 																						SelmeVex_Lib.UtilityVarie.log(" - Nome file : " + GlobalVariables.Fmain._FInfo._NameFileDest, "stat");
 																						SelmeVex_Lib.UtilityVarie.log(" - Peso file : " + sz_m.ToString("0.00") + " M ( " + sz_k + " Kb )", "stat");
-																						SelmeVex_Lib.UtilityVarie.log(" - Tempo trasferimento :" + sec_d1_min + ":" + sec_d1_sec + "," + sec_d3 , "stat");
+																						SelmeVex_Lib.UtilityVarie.log(" - Tempo trasferimento :" + sec_d_min + ":" + sec_d_sec + "," + sec_d_ms , "stat");
 																						SelmeVex_Lib.UtilityVarie.log(" - Velocita media :" + file_vel.ToString("0.00") + " KB/s", "stat");
-																						SelmeVex_Lib.UtilityVarie.log(" - Tempo salvataggio :" + sec_s_min + ":" + sec_s_sec + "," + sec_s2, "stat");
+																						SelmeVex_Lib.UtilityVarie.log(" - Tempo salvataggio :" + sec_s_min + ":" + sec_s_sec + "," + sec_s_ms, "stat");
 																						SelmeVex_Lib.UtilityVarie.log(" - Chunk lenght : " + GlobalVariables._chunk_lenght, "stat");
 																						SelmeVex_Lib.UtilityVarie.log(" - Pacchetti persi :" + errLoop + "/" + GlobalVariables.Fmain._FInfo._NumChunk + " ( " + percent_lost_chunk.ToString("0.00") + " %)", "stat");
 																					}

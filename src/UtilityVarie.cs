@@ -90,7 +90,7 @@ namespace SelmeVex
             UtilityVarie.log("Inizio Caricamento lista file", "log");
             GlobalVariables.Fmain.UpdateLabelStatus("Lettura informazioni file..");
             List<FInfo> _Flist = new List<FInfo>();
-            using (StreamReader SrInstallPath = new StreamReader(Filename))
+            using (StreamReader SrFileList = new StreamReader(Filename))
             {
                 string sString;
                 do
@@ -102,7 +102,7 @@ namespace SelmeVex
                         GlobalVariables.Fmain._connector._peerBus.SendSync("READLFILES", true, false);
                     }
                     
-                    sString = SrInstallPath.ReadLine();
+                    sString = SrFileList.ReadLine();
                     if ((sString != "") && (sString != null))
                     {
                         FInfo singoloFile = new FInfo();
@@ -152,13 +152,13 @@ namespace SelmeVex
             int numerrorifile = 0;
             UtilityVarie.log("Inizio Caricamento lista", "log");
             List<InfoFileName> _Flist = new List<InfoFileName>();
-            using (StreamReader SrInstallPath = new StreamReader(Filename))
+            using (StreamReader SrFileList = new StreamReader(Filename))
             {
                 string sString;
                 do
                 {
                     
-                    sString = SrInstallPath.ReadLine();
+                    sString = SrFileList.ReadLine();
                     if ((sString != "") && (sString != null))
                     {
                         InfoFileName singoloFile = new InfoFileName();
