@@ -22,8 +22,8 @@ namespace SelmeVex.Tests
             Assert.Equal("393216", msg.Substring(26, 10).Trim());
             Assert.Equal(new string('A', 32), msg.Substring(36, 32).Trim());
             Assert.Equal("32768", msg.Substring(68, 10).Trim());
-            Assert.Equal("C:\\a.txt", msg.Substring(78, 260).Trim());
-            Assert.Equal("D:\\b.txt", msg.Substring(78 + 260, 260).Trim());
+            Assert.Equal("C:\\a.txt", msg.Substring(78, GlobalVariables._MaxPathLength).Trim());
+            Assert.Equal("D:\\b.txt", msg.Substring(78 + GlobalVariables._MaxPathLength, GlobalVariables._MaxPathLength).Trim());
         }
 
         [Fact]
@@ -44,7 +44,7 @@ namespace SelmeVex.Tests
         public void ShortPacketFillerSurvivesTrim()
         {
             byte[] packet = UtilityVarie.control_packed_size(Encoding.UTF8.GetBytes("0000000001*CHKOK*"));
-            Assert.Equal(100, packet.Length);
+            Assert.Equal(GlobalVariables._minimumPackedSize, packet.Length);
             // What the receiver reads from a datagram buffer with NULs after it.
             string msg = UtilityVarie.TrimUDPMsg(Encoding.UTF8.GetString(packet.Concat(new byte[8]).ToArray()));
             Assert.Equal("0000000001*CHKOK*" + new string('0', 83), msg);
